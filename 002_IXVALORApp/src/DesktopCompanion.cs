@@ -197,8 +197,8 @@ internal static class DesktopCompanion
                             var runtime = DesktopScreenPolicy.NeedsRuntimeInspection(installedMetadata);
                             var installedHash = runtime ? MacHelperHash(existing) : "";
                             var installedSignature = runtime && await MacSignatureValid(existing, token);
-                            // Any disposition other than Replace keeps the installed copy.
-                            if (DesktopScreenPolicy.InstalledDisposition(installedMetadata, installedHash, installedSignature, candidateHash) != MacScreenDisposition.Replace) return existing;
+                            // Any disposition other than Upgrade keeps the installed copy.
+                            if (DesktopScreenPolicy.InstalledDisposition(installedMetadata, installedHash, installedSignature, candidateHash) != MacScreenDisposition.Upgrade) return existing;
                         }
                         var destination = existing ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Applications/IXVALOR Screen.app");
                         if (existing is not null)

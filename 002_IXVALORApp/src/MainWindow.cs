@@ -1447,7 +1447,7 @@ public partial class MainWindow : Window
                     using var ack = JsonDocument.Parse(await File.ReadAllTextAsync(path + ".ack", token));
                     if (ack.RootElement.GetProperty("status").GetString() == "connected")
                         return;
-                    throw new IOException(ack.RootElement.TryGetProperty("message", out var message)
+                    throw new IOException(ack.RootElement.TryGetProperty("error", out var message)
                         ? message.GetString()
                         : "IXVALOR Screen connection failed.");
                 }

@@ -50,7 +50,7 @@ public sealed class RemoteDevice:IDisposable{
    UiText.Get("операция не выполнена, код ")+command.ExitStatus));
   return output;
  }
- public async Task<(DeviceInfo Info,IReadOnlyList<DriveInfo> Drives)> ProbeAsync(CancellationToken token)
+ public async Task<(DeviceInfo Device,IReadOnlyList<DriveInfo> Drives)> ProbeAsync(CancellationToken token)
   => DeviceProbe.Parse(await RunAsync(Probe,token));
  /// <summary>
  /// With set -eu, a missing /usr/bin/MPC makes the script exit nonzero, which surfaces as an

@@ -10,4 +10,3 @@ public interface INativePreviewPackage : IDisposable
     NativePluginIdentity Identity { get; }
     byte[] Read(string relative, int maximum);
 }
-public enum MacScreenDisposition { Upgrade, Keep, PreserveNewer }

@@ -63,7 +63,9 @@ public class ProfileStore(string path)
     public void Forget(Guid id)=>Save(Load().Where(p=>p.Id!=id).ToArray());
 }
 
-public class HostTrustException(string fingerprint,bool changed):Exception
+public class HostTrustException(string fingerprint,bool changed):Exception(changed
+    ?UiText.Format("Ключ MPC изменился: {0}. Подключение запрещено. Проверь устройство и адрес.",fingerprint)
+    :UiText.Format("Новый ключ MPC: {0}. Подтверди его перед первым подключением.",fingerprint))
 {
     public string Fingerprint{get;}=fingerprint;
     public bool Changed{get;}=changed;

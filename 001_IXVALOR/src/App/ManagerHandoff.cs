@@ -58,6 +58,44 @@ internal sealed class ManagerHandoff
         }
     }
 
+    /// <summary>
+    /// Reads the request the manager wrote (version 1: profile, host public key, password) while
+    /// the file still sits in the trusted folder. The manager deletes the file itself. Null when
+    /// anything is missing, too large or does not match the profile's fingerprint.
+    /// </summary>
+    public ManagerConnection? Consume()
+    {
+        try
+        {
+            if (!IsHandoffDirectory(requestPath))
+                return null;
+            byte[] bytes;
+            using (var stream = new FileStream(requestPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                if (stream.Length > MaximumBytes)
+                    return null;
+                bytes = new byte[stream.Length];
+                stream.ReadExactly(bytes);
+            }
+            var payload = JsonSerializer.Deserialize<Payload>(bytes, PackageVerifier.Json);
+            if (payload is not { Version: 1, Profile: { } profile, HostPublicKey: { } key, Password: { } password })
+                return null;
+            // "type base64": the fingerprint of the key must be the one the profile trusts.
+            var parts = key.Split(' ');
+            if (parts.Length != 2 || profile.HostFingerprint != "SHA256:" + Convert.ToBase64String(
+                    System.Security.Cryptography.SHA256.HashData(Convert.FromBase64String(parts[1]))).TrimEnd('='))
+                return null;
+            Endpoint.Validate(profile.Host, profile.Port, profile.Username);
+            return new ManagerConnection(profile, password);
+        }
+        catch (Exception exception) when (exception
+            is IOException or UnauthorizedAccessException or JsonException
+            or FormatException or ArgumentException or InvalidDataException)
+        {
+            return null;
+        }
+    }
+
     public void Report(string? error)
     {
         // Only the first call writes an acknowledgement. Later calls return without doing
@@ -114,7 +152,7 @@ internal sealed class ManagerHandoff
     private static bool IsHandoffDirectory(string path)
     {
         var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var application = Path.Combine(local, "PrinoVia");
+        var application = Path.Combine(local, "AB Visual Studio");
         var installer = Path.Combine(application, "MPC Install Manager");
         var trusted = Path.Combine(installer, "screen-handoff");
         // The parent is compared ignoring case. Each level must be a real directory and not a
@@ -136,11 +174,11 @@ internal sealed class ManagerHandoff
 
     private sealed class Payload
     {
-        public int Schema { get; init; }
+        public int Version { get; init; }
 
         public DeviceProfile? Profile { get; init; }
 
-        public string? PublicKey { get; init; }
+        public string? HostPublicKey { get; init; }
 
         public string? Password { get; init; }
     }

@@ -70,7 +70,7 @@ public partial class ScreenConnectWindow : Window
             try
             {
                 SetStatus("Ищем MPC…");
-                var found = await Discovery.FindAsync();
+                var found = await Discovery.FindAsync(CancellationToken.None);
                 var known = profiles.Load();
                 // Saved profiles come first; a discovered device is dropped when a saved profile
                 // has exactly the same host string.
