@@ -1,0 +1,17 @@
+using Avalonia;
+using Avalonia.Headless;
+using IXVALOR.Tests;
+
+[assembly: AvaloniaTestApplication(typeof(IXVALOR.InstallManager.Tests.TestApp))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace IXVALOR.InstallManager.Tests;
+
+public class TestApp
+{
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        Ui.IsolateData();
+        return AppBuilder.Configure<InstallManagerApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+}
