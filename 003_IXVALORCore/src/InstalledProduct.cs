@@ -52,7 +52,7 @@ public sealed class InstalledInventory(RemoteDevice remote,byte[] publisherKey){
   string? version=null;string name=System.IO.Path.GetFileName(path);var kind=path.StartsWith(drive.Mount+"/VST2 Plugins/",StringComparison.Ordinal)?"plugin":path.StartsWith(drive.Mount+"/AB Libraries/",StringComparison.Ordinal)?"library":"expansion";
   string productId=T("id").Trim();PackageManifest? receiptManifest=null;bool signed=false;
   // Without a signature the receipt is only validated, and SignedReceipt stays false.
-  try{var receipt=B("receipt");if(receipt.Length>0){string signature=Field("signature");if(!string.IsNullOrEmpty(signature)){receiptManifest=PackageVerifier.ReadSignedManifest(receipt,signature,publisherKey);signed=true;}else{receiptManifest=JsonSerializer.Deserialize<PackageManifest>(receipt,PackageVerifier.Json);if(receiptManifest!=null)PackageVerifier.ValidateManifest(receiptManifest);}}}
+  try{var receipt=B("receipt");if(receipt.Length>0){string signature=T("signature");if(!string.IsNullOrEmpty(signature)){receiptManifest=PackageVerifier.ReadSignedManifest(receipt,signature,publisherKey);signed=true;}else{receiptManifest=JsonSerializer.Deserialize<PackageManifest>(receipt,PackageVerifier.Json);if(receiptManifest!=null)PackageVerifier.ValidateManifest(receiptManifest);}}}
   catch(Exception e) when(e is JsonException or ArgumentException or InvalidDataException or FormatException){receiptManifest=null;}
   // A product counts as managed only if its id, kind, folder destination, vendor, name and version
   // all agree with the receipt.
