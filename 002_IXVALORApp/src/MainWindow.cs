@@ -691,7 +691,7 @@ public partial class MainWindow : Window
                         previewImages[cacheKey] = source;
                     }
             }
-            catch (Exception e) when (e is ArgumentException or InvalidDataException or NotSupportedException)
+            catch (Exception e) when (e is ArgumentException or InvalidDataException or NotSupportedException or NullReferenceException)
             {
                 // Invalid preview is ignored after package verification; the product remains installable.
             }
