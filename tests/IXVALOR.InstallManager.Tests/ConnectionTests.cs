@@ -83,4 +83,22 @@ public class ConnectionTests
         Assert.Empty(window.OwnedWindows);
         Assert.True(Ui.Shows(window, UiText.Get("Найдём ваш MPC")));
     }
+
+    [AvaloniaFact]
+    public async Task SettingsSwitchTheLanguageAndKeepIt()
+    {
+        Ui.IsolateData();
+        var window = Open();
+        Assert.True(Ui.Shows(window, "Let’s find your MPC"));
+        Ui.Click(Ui.Button(window, UiText.Get("Настройки")));
+        await Ui.Until(() => window.OwnedWindows.Count > 0);
+        var dialog = window.OwnedWindows[0];
+        Ui.All<ComboBox>(dialog).Single().SelectedIndex = 3;
+        Ui.Click(Ui.Button(dialog, UiText.Get("Применить")));
+        await Ui.Until(() => Ui.Shows(window, "Busquemos tu MPC"));
+        Assert.True(Ui.Shows(window, "AB VISUAL STUDIO  ·  INSTALACIÓN EN MPC"));
+        Assert.Equal("es", File.ReadAllText(Path.Combine(Path.GetDirectoryName(Devices)!, "language.txt")).Trim());
+        window.Close();
+        Assert.True(Ui.Shows(Open(), "Busquemos tu MPC"));
+    }
 }

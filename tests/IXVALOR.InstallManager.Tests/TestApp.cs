@@ -12,6 +12,8 @@ public class TestApp
     public static AppBuilder BuildAvaloniaApp()
     {
         Ui.IsolateData();
+        // "System language" resolves to English here, whatever the machine's locale.
+        System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = new("en-US");
         return AppBuilder.Configure<InstallManagerApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 }
