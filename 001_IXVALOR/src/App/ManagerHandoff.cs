@@ -85,12 +85,11 @@ internal sealed class ManagerHandoff
             if (parts.Length != 2 || profile.HostFingerprint != "SHA256:" + Convert.ToBase64String(
                     System.Security.Cryptography.SHA256.HashData(Convert.FromBase64String(parts[1]))).TrimEnd('='))
                 return null;
-            Endpoint.Validate(profile.Host, profile.Port, profile.Username);
             return new ManagerConnection(profile, password);
         }
         catch (Exception exception) when (exception
             is IOException or UnauthorizedAccessException or JsonException
-            or FormatException or ArgumentException or InvalidDataException)
+            or FormatException or ArgumentException)
         {
             return null;
         }
