@@ -22,6 +22,15 @@ public class DeviceJobsTests
         return window;
     }
 
+    /// <summary>Installs a package on the stand-in through the Core, as an earlier session would have.</summary>
+    static async Task Install(PackageManifest manifest, params (string, byte[])[] files)
+    {
+        using var remote = await StandIn.ConnectAsync();
+        var (device, drives) = await remote.ProbeAsync(default);
+        await new Installer(remote, PublisherKey).InstallAsync(InstallPlanner.Create(device, drives[0],
+            [Verify(Publish(manifest, files))]), new Progress<InstallProgress>(), default);
+    }
+
     static bool Status(MainWindow window, string text) => Ui.Shows(window, text);
 
     [AvaloniaFact]
@@ -49,12 +58,7 @@ public class DeviceJobsTests
     public async Task DrivesPageFindsASavedInstallAndRestoresIt()
     {
         var window = await Connected();
-        using (var remote = await StandIn.ConnectAsync())
-        {
-            var (device, drives) = await remote.ProbeAsync(default);
-            await new Installer(remote, PublisherKey).InstallAsync(InstallPlanner.Create(device, drives[0],
-                [Verify(Publish(Manifest("ab-m8-kit", "expansion"), ("Kit.xpm", Text("kit"))))]), new Progress<InstallProgress>(), default);
-        }
+        await Install(Manifest("ab-m8-kit", "expansion"), ("Kit.xpm", Text("kit")));
         Ui.Click(Ui.Button(window, UiText.Get("Накопители и восстановление прежних установок")));
         Assert.True(Ui.Shows(window, UiText.Get("Куда установить продукты?")));
         Assert.StartsWith("MPC-SSD · ", Ui.All<ComboBox>(window).Single().SelectedItem!.ToString());
@@ -73,12 +77,7 @@ public class DeviceJobsTests
     public async Task InstalledPageListsAndFiltersProducts()
     {
         var window = await Connected();
-        using (var remote = await StandIn.ConnectAsync())
-        {
-            var (device, drives) = await remote.ProbeAsync(default);
-            await new Installer(remote, PublisherKey).InstallAsync(InstallPlanner.Create(device, drives[0],
-                [Verify(Publish(Manifest("ab-m10-strings", "library"), ("a.wav", Text("a"))))]), new Progress<InstallProgress>(), default);
-        }
+        await Install(Manifest("ab-m10-strings", "library"), ("a.wav", Text("a")));
         Ui.Click(Ui.Button(window, UiText.Get("Установленные продукты")));
         await Ui.Until(() => Ui.All<TextBlock>(window).Any(t => t.Name == "InstalledResultCount"));
         var kinds = Ui.All<ComboBox>(window).Single(c => c.Name == "InstalledKindFilter");
