@@ -183,12 +183,14 @@ internal static class DesktopCompanion
                         var source = Path.Combine(root, "IXVALOR Screen.app");
                         PackageVerifier.Require(Plist(source, "CFBundleIdentifier") == Product, UiText.Get("Это не IXVALOR Screen."));
                         // Files written by File.Create lack the execute bit, so this sets mode
-                        // 0755 on the bundle executable.
-                        File.SetUnixFileMode(Path.Combine(source, "Contents/MacOS/IXVALOR Screen"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
+                        // 0755 on the bundle executable and, once verified, on the capture helper.
+                        var executable = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute;
+                        File.SetUnixFileMode(Path.Combine(source, "Contents/MacOS/IXVALOR Screen"), executable);
                         var candidateMetadata = MacMetadata(source);
                         var candidateHash = MacHelperHash(source);
                         var candidateSignature = await MacSignatureValid(source, token);
                         DesktopScreenPolicy.ValidateCandidate(candidateMetadata, candidateHash, candidateSignature);
+                        File.SetUnixFileMode(Path.Combine(source, "Contents/Resources/ixvalor-screen-capture"), executable);
                         if (existing is not null)
                         {
                             var installedMetadata = MacMetadata(existing);
