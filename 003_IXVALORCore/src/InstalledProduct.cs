@@ -60,7 +60,7 @@ public sealed class InstalledInventory(RemoteDevice remote,byte[] publisherKey){
   // Unmanaged products lose the manifest and signed flag. The name falls back to the descriptor or
   // the folder name.
   if(managed){name=receiptManifest!.Name;version=receiptManifest.Version;}else{receiptManifest=null;signed=false;
-   try{using var doc=JsonDocument.Parse(B("descriptor"));if(doc.RootElement.TryGetProperty("name",out var nameProperty)&&nameProperty.ValueKind==JsonValueKind.String&&nameProperty.GetString() is {Length:>0 and <=120} parsedName&&!parsedName.Any(char.IsControl))name=parsedName;if(doc.RootElement.TryGetProperty("version",out var v)&&v.ValueKind==JsonValueKind.String&&v.GetString() is {Length:>0 and <=80} parsedVersion&&!parsedVersion.Any(char.IsControl))version=parsedVersion;}catch(JsonException){}
+   try{using var doc=JsonDocument.Parse(B("descriptor"));if(doc.RootElement.ValueKind==JsonValueKind.Object&&doc.RootElement.TryGetProperty("name",out var nameProperty)&&nameProperty.ValueKind==JsonValueKind.String&&nameProperty.GetString() is {Length:>0 and <=120} parsedName&&!parsedName.Any(char.IsControl))name=parsedName;if(doc.RootElement.ValueKind==JsonValueKind.Object&&doc.RootElement.TryGetProperty("version",out var v)&&v.ValueKind==JsonValueKind.String&&v.GetString() is {Length:>0 and <=80} parsedVersion&&!parsedVersion.Any(char.IsControl))version=parsedVersion;}catch(JsonException){}
   }
   var links=new List<string>();
   // Links are kept only when the link is inside the product folder and the target is absolute.
@@ -76,6 +76,8 @@ public sealed class InstalledInventory(RemoteDevice remote,byte[] publisherKey){
   // More than 256 entries on one drive aborts the whole read.
   var products=new List<InstalledProduct>();foreach(var drive in drives){var lines=(await _remote.RunAsync(ListScript(drive),token,60,4*1024*1024)).Split('\n',StringSplitOptions.RemoveEmptyEntries);PackageVerifier.Require(lines.Length<=256,UiText.Get("Слишком много продуктов. Проверка каталога остановлена."));
    foreach(var line in lines){var entries=System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(line)).Split('\0',StringSplitOptions.RemoveEmptyEntries);PackageVerifier.Require(entries.Length<=256,UiText.Get("Слишком много продуктов. Проверка каталога остановлена."));foreach(var entry in entries){token.ThrowIfCancellationRequested();
+    // A folder name with a control character is no product path, so that entry alone is passed over.
+    if(entry.Any(char.IsControl))continue;
     string path=entry;var item=Parse(drive,path,await _remote.RunAsync(DetailScript(drive,path),token,90,12*1024*1024),_publisher);
     // Previews are read only for signed receipts. The script prints nothing if any path component
     // is a symlink. The bytes must match the signed size and lowercase SHA-256; otherwise the

@@ -201,7 +201,7 @@ public sealed class Installer(RemoteDevice remote, byte[] publisherKey)
             + " -mindepth 1 -maxdepth 1 -type d | head -n 100; fi", token, 30, 4_194_304);
         var found = new List<SavedInstallation>();
         // At most 100 directories are examined. Names that are not transaction ids, and journals
-        // failing with InvalidDataException, are skipped.
+        // that are missing or fail with InvalidDataException or JsonException, are skipped.
         foreach (var path in text.Split('\n', StringSplitOptions.RemoveEmptyEntries))
         {
             var id = path[(path.LastIndexOf('/') + 1)..];
@@ -210,12 +210,12 @@ public sealed class Installer(RemoteDevice remote, byte[] publisherKey)
             {
                 var original = await ReadJournalAsync(device, drive, id, token);
                 var state = (await remote.RunAsync(
-                    VolumeGuard.Script(drive) + "cat " + Q(path + "/state"), token, 30, 4_194_304)).Trim();
+                    VolumeGuard.Script(drive) + "if [ -f " + Q(path + "/state") + " ]; then cat " + Q(path + "/state") + "; fi", token, 30, 4_194_304)).Trim();
                 if (state is "staging" or "applying" or "committed" or "recovery-needed")
                     found.Add(new SavedInstallation(id, state,
                         original.Packages.Select(p => p.Manifest.Name).ToArray()));
             }
-            catch (InvalidDataException) { }
+            catch (Exception e) when (e is InvalidDataException or JsonException) { }
         }
         return found;
     }
@@ -227,7 +227,7 @@ public sealed class Installer(RemoteDevice remote, byte[] publisherKey)
         PackageVerifier.Require(System.Text.RegularExpressions.Regex.IsMatch(transaction, "^[a-f0-9]{32}$"),
             UiText.Get("Неверная транзакция."));
         var remotePath = drive.Mount + "/.ixvalor/transactions/" + transaction + "/plan.json";
-        var text = await remote.RunAsync(VolumeGuard.Script(drive) + "dd bs=1024 count=4097 if=" + Q(remotePath) + " 2>/dev/null", token, 30, 4_194_304);
+        var text = await remote.RunAsync(VolumeGuard.Script(drive) + "if [ -f " + Q(remotePath) + " ]; then dd bs=1024 count=4097 if=" + Q(remotePath) + " 2>/dev/null; fi", token, 30, 4_194_304);
         return InstallJournal.Parse(text, transaction, device, drive);
     }
 

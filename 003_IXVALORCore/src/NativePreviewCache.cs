@@ -58,7 +58,7 @@ plan=plan with{Layers=[layer]};assets.Add(layer.Image,bytes);break;
 }catch(Exception ex)when(ex is IOException||ex is InvalidDataException||ex is UnauthorizedAccessException){}
 var bounded=assets.Values.Sum(b=>(long)b.Length);
 // The 32 MiB total counts the layer already chosen, on top of the 8 MiB limit per image.
-foreach(var layer in plan.Layers){if(assets.ContainsKey(layer.Image))continue;token.ThrowIfCancellationRequested();var bytes=package.Read("Plugin Skins/"+layer.Image,8*1024*1024);PackageVerifier.ValidatePreview(bytes);bounded+=bytes.Length;PackageVerifier.Require(bounded<=32L*1024*1024,"Native preview assets exceed memory bound");assets.Add(layer.Image,bytes);}
+foreach(var layer in plan.Layers){if(layer.Image is null||assets.ContainsKey(layer.Image))continue;token.ThrowIfCancellationRequested();var bytes=package.Read("Plugin Skins/"+layer.Image,8*1024*1024);PackageVerifier.ValidatePreview(bytes);bounded+=bytes.Length;PackageVerifier.Require(bounded<=32L*1024*1024,"Native preview assets exceed memory bound");assets.Add(layer.Image,bytes);}
 var image=render(plan,assets);PackageVerifier.ValidatePreview(image);
 var entry=new NativePreviewEntry(package.Identity,package.ProductFolder,Hash(image),plan.TuiSha256,package.Source,plan.Layers,assets.ToDictionary(p=>p.Key,p=>Hash(p.Value)),"local-native-skin");
 Atomic(key+".png",image);Atomic(key+".json",JsonSerializer.SerializeToUtf8Bytes(entry,PackageVerifier.Json));imported.Add(key);

@@ -33,14 +33,15 @@ public static class PackageVerifier
             && !new[] { "CON", "PRN", "AUX", "NUL", "COM1", "COM2", "COM3", "COM4", "LPT1", "LPT2" }.Contains(x.Split('.')[0].ToUpperInvariant()));
 
     /// <summary>
-    /// Parser and overflow errors become InvalidDataException so callers handle one type.
+    /// Parser, overflow and JSON value-type errors become InvalidDataException so callers handle one
+    /// type.
     /// Cancellation and I/O errors pass through unchanged.
     /// </summary>
     public static VerifiedPackage Verify(string path, byte[] key, CancellationToken token = default)
     {
         token.ThrowIfCancellationRequested();
         try { return VerifyInner(path, key, token); }
-        catch (Exception ex) when (ex is JsonException or FormatException or ArgumentException or OverflowException)
+        catch (Exception ex) when (ex is JsonException or FormatException or ArgumentException or OverflowException or InvalidOperationException)
         { throw new InvalidDataException(UiText.Get("Пакет повреждён: ") + ex.Message, ex); }
     }
 
@@ -159,10 +160,12 @@ public static class PackageVerifier
     public static PackageManifest ReadSignedManifest(byte[] raw,string signature,byte[] key)
     {
         Require(raw.Length<=4*1024*1024&&signature.Length<=256&&key.Length==32,UiText.Get("Повреждённый заголовок пакета."));
+        try{
         var ed=new Ed25519Signer();ed.Init(false,new Ed25519PublicKeyParameters(key,0));ed.BlockUpdate(raw,0,raw.Length);
         Require(ed.VerifySignature(Convert.FromBase64String(signature.Trim())),UiText.Get("Подпись издателя не совпала. Установка запрещена."));
         var manifest=JsonSerializer.Deserialize<PackageManifest>(raw,Json)??throw new InvalidDataException(UiText.Get("Нет описания пакета."));
         ValidateManifest(manifest);return manifest;
+        }catch(Exception ex) when(ex is JsonException or FormatException){throw new InvalidDataException(UiText.Get("Пакет повреждён: ")+ex.Message,ex);}
     }
 
     public static void ValidateManifest(PackageManifest m)

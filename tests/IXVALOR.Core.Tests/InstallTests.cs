@@ -115,6 +115,8 @@ public class InstallTests
         var pending = await Assert.ThrowsAsync<InstallPendingException>(() =>
             installer.InstallAsync(InstallPlanner.Create(device, drive, [Verify(Publish(Manifest("ab-cut-strings", "library", "2.0.0"), ("a.wav", Text("new"))))]), stages, cancel.Token));
 
+        // A transaction cut off before its journal was written is passed over, not fatal to the list.
+        await Shell(remote, $"mkdir -p {Mount}/.ixvalor/transactions/{Guid.NewGuid():N}");
         var saved = Assert.Single(await installer.FindSavedAsync(device, drive, default), s => s.Transaction == pending.Transaction);
         Assert.Equal(("staging", "CUT-STRINGS"), (saved.State, Assert.Single(saved.Products)));
         await installer.RestoreAsync(new InstallPlan(device, drive, [], 0), pending.Transaction, default);
@@ -140,6 +142,7 @@ public class InstallTests
         await new Installer(remote, PublisherKey).InstallAsync(InstallPlanner.Create(device, drive,
             [Library("ab-cat-strings"), Plugin("ab-cat-synth", "1.0.0", "ab-cat-strings")]), new Stages(), default);
         await Shell(remote, $"mkdir -p '{Mount}/Expansions/Hand Made' && printf '{{\"name\":\"Hand Kit\",\"version\":\"2.1\"}}' > '{Mount}/Expansions/Hand Made/plugin.json'");
+        await Shell(remote, $"mkdir -p '{Mount}/Expansions/Listed Kit' && printf '[1]' > '{Mount}/Expansions/Listed Kit/plugin.json'");
 
         var products = await new InstalledInventory(remote, PublisherKey).ReadAsync(device, default);
         var synth = products.Single(p => p.ProductId == "ab-cat-synth");
@@ -153,6 +156,7 @@ public class InstallTests
         var hand = products.Single(p => p.Path == $"{Mount}/Expansions/Hand Made");
         Assert.Equal((false, "Hand Kit", "2.1", "expansion", (string?)null), (hand.Managed, hand.Name, hand.Version, hand.Kind, hand.ProductId));
         Assert.Null(hand.Dates);
+        Assert.Equal("Listed Kit", products.Single(p => p.Path == $"{Mount}/Expansions/Listed Kit").Name);
     }
 
     [Fact]

@@ -19,6 +19,7 @@ public class PackageVerifierTests
         Assert.Equal(package.Manifest.Files.Values.Sum(f => f.Bytes), package.Bytes);
         Assert.Equal(4, package.Manifest.Files.Count);
         Assert.Equal(preview, package.PreviewPng);
+        Assert.Throws<InvalidDataException>(() => PackageVerifier.ReadSignedManifest(Text("{}"), "not base64", PublisherKey));
     }
 
     static string Library() => Publish(Manifest("ab-strings", "library"), ("Strings/a.wav", Text("aaaa")), ("Strings/b.wav", Text("bbbb")));
