@@ -66,7 +66,7 @@ public partial class MainWindow : Window
         Height = 820;
         MinWidth = 1050;
         MinHeight = 740;
-        Icon = new WindowIcon(Art.Open("AppIcon.ico"));
+        using (var icon = Art.Open("AppIcon.ico")) Icon = new WindowIcon(icon);
         // Settings, profiles, the log and screen handoffs live in a per-user data folder, under
         // Application Support on macOS and local app data elsewhere.
         dataPath = OperatingSystem.IsMacOS()

@@ -51,7 +51,7 @@ public partial class ScreenConnectWindow : Window
         Width = 620; Height = 730;
         MinHeight = 650;
         MinWidth = 540;
-        Icon = new WindowIcon(Art.Open("AppIcon.ico"));
+        using (var icon = Art.Open("AppIcon.ico")) Icon = new WindowIcon(icon);
         profiles = new ProfileStore(System.IO.Path.Combine(ScreenSettings.DataDirectory, "devices.json"));
         settings = ScreenSettings.CreateButton(this, RefreshLanguage);
         DockPanel.SetDock(settings, Dock.Right);

@@ -52,7 +52,7 @@ public class RemoteWindow : Window
     {
         Title = $"IXVALOR Screen · {device.Model}";
         Width = 1080; Height = 830; MinWidth = 750; MinHeight = 600;
-        Icon = new WindowIcon(Art.Open("AppIcon.ico"));
+        using (var icon = Art.Open("AppIcon.ico")) Icon = new WindowIcon(icon);
         session = new(remote, Art.Bytes("ixvalor-screen-capture"),
             "94e797428ba59e21545f7d85eaac8daf3164fa877ca724df5df4433c97379224");
 
@@ -207,10 +207,10 @@ public class RemoteWindow : Window
                 if (Interlocked.Exchange(ref scheduled, 1) != 0) return;
                 Dispatcher.UIThread.Post(() =>
                 {
-                    var bytes = Interlocked.Exchange(ref pending, null);
-                    // The flag is cleared after the frame is taken, so a frame arriving during
-                    // decoding schedules a new post.
+                    // The flag is cleared before the frame is taken, so a frame arriving from
+                    // here on schedules a new post.
                     Interlocked.Exchange(ref scheduled, 0);
+                    var bytes = Interlocked.Exchange(ref pending, null);
                     if (bytes is null || !IsVisible) return;
                     try
                     {
