@@ -53,15 +53,7 @@ public partial class MainWindow
         screenReady = false;
         installedProducts = Array.Empty<InstalledProduct>();
         inventoryReadAt = null;
-        // Secrets.Set throws off macOS and Windows: the connection stands, the password is not kept.
-        string? notKept = null;
-        if (remember)
-            try { Secrets.Set(profile.Id, "ssh", password); }
-            catch (PlatformNotSupportedException e) { notKept = e.Message; profile = profile with { RememberPassword = false }; }
-        else Secrets.Delete(profile.Id, "ssh");
-        profiles.Save(known.Any(p => p.Id == profile.Id)
-            ? known.Select(p => p.Id == profile.Id ? profile : p).ToArray()
-            : known.Append(profile).ToArray());
+        (profile, var notKept) = profiles.Remember(known, profile, password);
         selectedProfile = profile;
         connectedPassword = password;
         var connected = UiText.Format("Подключён {0} · MPC OS {1}", info.Model, info.Firmware);

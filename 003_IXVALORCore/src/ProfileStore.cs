@@ -61,6 +61,22 @@ public class ProfileStore(string path)
     /// profiles.
     /// </summary>
     public void Forget(Guid id)=>Save(Load().Where(p=>p.Id!=id).ToArray());
+
+    /// <summary>
+    /// Keeps or deletes the SSH password as the profile asks, then saves the profile in place of its
+    /// old entry or after the known ones. Secrets.Set throws off macOS and Windows: the connection
+    /// stands, the password is not kept, and the reason is returned beside the saved profile.
+    /// </summary>
+    public (DeviceProfile Saved,string? NotKept) Remember(IReadOnlyList<DeviceProfile> known,DeviceProfile profile,string password)
+    {
+        string? notKept=null;
+        if(profile.RememberPassword)
+            try{Secrets.Set(profile.Id,"ssh",password);}
+            catch(PlatformNotSupportedException e){notKept=e.Message;profile=profile with{RememberPassword=false};}
+        else Secrets.Delete(profile.Id,"ssh");
+        Save(known.Any(p=>p.Id==profile.Id)?known.Select(p=>p.Id==profile.Id?profile:p).ToArray():known.Append(profile).ToArray());
+        return (profile,notKept);
+    }
 }
 
 public class HostTrustException(string fingerprint,bool changed):Exception(changed

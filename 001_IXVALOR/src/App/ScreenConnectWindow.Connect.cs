@@ -41,17 +41,9 @@ public partial class ScreenConnectWindow
             }
             info = (await remote.ProbeAsync(CancellationToken.None)).Device;
             if (selected is null) profile = profile with { Name = info.Model };
-            // Secrets.Set throws off macOS and Windows: the connection stands, the password is not kept.
-            var kept = InitialStatus;
-            if (profile.RememberPassword)
-                try { Secrets.Set(profile.Id, "ssh", secret); }
-                catch (PlatformNotSupportedException e) { kept = e.Message; profile = profile with { RememberPassword = false }; }
-            else Secrets.Delete(profile.Id, "ssh");
-            profiles.Save(known.Any(p => p.Id == profile.Id)
-                ? known.Select(p => p.Id == profile.Id ? profile : p).ToArray()
-                : known.Append(profile).ToArray());
+            (profile, var notKept) = profiles.Remember(known, profile, secret);
             selected = profile;
-            SetStatus(kept);
+            SetStatus(notKept ?? InitialStatus);
         }
         catch (Exception ex)
         {
