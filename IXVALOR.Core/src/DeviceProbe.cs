@@ -60,14 +60,14 @@ done
             PackageVerifier.Require(kv.Length == 2 && values.TryAdd(kv[0], kv[1]), UiText.Get("Повторяющиеся или неверные поля отчёта MPC."));
         }
         // Absent keys read as "", which the checks below reject.
-        string V(string id) => values.GetValueOrDefault(id, "").Trim();
-        PackageVerifier.Require(V("uid") == "0", UiText.Get("Для установки требуется штатный Developer Mode с SSH-доступом администратора."));
-        PackageVerifier.Require(V("model").Contains("MPC", StringComparison.OrdinalIgnoreCase) || V("model").Contains("Force", StringComparison.OrdinalIgnoreCase), UiText.Get("Это устройство не определено как MPC или Force."));
-        var version = Regex.Match(V("firmware"), @"\b\d+\.\d+\.\d+(?:\.\d+)?\b").Value;
+        string Value(string key) => values.GetValueOrDefault(key, "").Trim();
+        PackageVerifier.Require(Value("uid") == "0", UiText.Get("Для установки требуется штатный Developer Mode с SSH-доступом администратора."));
+        PackageVerifier.Require(Value("model").Contains("MPC", StringComparison.OrdinalIgnoreCase) || Value("model").Contains("Force", StringComparison.OrdinalIgnoreCase), UiText.Get("Это устройство не определено как MPC или Force."));
+        var version = Regex.Match(Value("firmware"), @"\b\d+\.\d+\.\d+(?:\.\d+)?\b").Value;
         // Unknown architectures pass through unchanged.
-        var arch = V("arch") switch { "armv7l" => "armv7", "aarch64" or "arm64" => "arm64", var other => other };
-        PackageVerifier.Require(V("identity") != "" && version != "", UiText.Get("Не удалось определить устройство или версию MPC."));
-        var device = new DeviceInfo(V("identity"), V("model"), version, arch);
+        var arch = Value("arch") switch { "armv7l" => "armv7", "aarch64" or "arm64" => "arm64", var other => other };
+        PackageVerifier.Require(Value("identity") != "" && version != "", UiText.Get("Не удалось определить устройство или версию MPC."));
+        var device = new DeviceInfo(Value("identity"), Value("model"), version, arch);
         // 2^53−1; multiplying by 1024 stays below 2^63, so the byte conversion cannot overflow
         // long.
         const long capacityLimit = 9_007_199_254_740_991;

@@ -9,7 +9,7 @@ public static class InstallPlanner
 {
     public static InstallPlan Create(DeviceInfo device,DriveInfo drive,IReadOnlyList<VerifiedPackage> packages,IReadOnlyDictionary<string,string>? installed=null)
     {
-        void Check(bool i,string text)=>PackageVerifier.Require(i,text);
+        void Check(bool condition,string text)=>PackageVerifier.Require(condition,text);
 
         Check(packages.Count>0,UiText.Get("Выбери хотя бы один пакет."));
         Check(!string.IsNullOrWhiteSpace(device.Identity)&&(device.Model.Contains("MPC",StringComparison.OrdinalIgnoreCase)||device.Model.Contains("Force",StringComparison.OrdinalIgnoreCase)),UiText.Get("Устройство не определено как MPC или Force."));

@@ -48,11 +48,11 @@ public sealed class InstalledInventory(RemoteDevice remote,byte[] publisherKey){
  {RequireProductPath(drive,path);PackageVerifier.Require(report.Length<8*1024*1024,UiText.Get("Отчёт каталога слишком большой."));var fields=report.Split('\n').Where(l=>l.Contains('=')).Select(l=>l.Split('=',2)).ToArray();
   string Field(string name)=>fields.FirstOrDefault(p=>p[0]==name)?[1]??"";
   // Invalid base64 gives an empty array, so a damaged field never throws.
-  byte[] B(string name){try{return Convert.FromBase64String(Field(name));}catch(FormatException){return [];}}string T(string name)=>System.Text.Encoding.UTF8.GetString(B(name));
+  byte[] Decoded(string name){try{return Convert.FromBase64String(Field(name));}catch(FormatException){return [];}}string Text(string name)=>System.Text.Encoding.UTF8.GetString(Decoded(name));
   string? version=null;string name=System.IO.Path.GetFileName(path);var kind=path.StartsWith(drive.Mount+"/VST2 Plugins/",StringComparison.Ordinal)?"plugin":path.StartsWith(drive.Mount+"/AB Libraries/",StringComparison.Ordinal)?"library":"expansion";
-  string productId=T("id").Trim();PackageManifest? receiptManifest=null;bool signed=false;
+  string productId=Text("id").Trim();PackageManifest? receiptManifest=null;bool signed=false;
   // Without a signature the receipt is only validated, and SignedReceipt stays false.
-  try{var receipt=B("receipt");if(receipt.Length>0){string signature=T("signature");if(!string.IsNullOrEmpty(signature)){receiptManifest=PackageVerifier.ReadSignedManifest(receipt,signature,publisherKey);signed=true;}else{receiptManifest=JsonSerializer.Deserialize<PackageManifest>(receipt,PackageVerifier.Json);if(receiptManifest!=null)PackageVerifier.ValidateManifest(receiptManifest);}}}
+  try{var receipt=Decoded("receipt");if(receipt.Length>0){string signature=Text("signature");if(!string.IsNullOrEmpty(signature)){receiptManifest=PackageVerifier.ReadSignedManifest(receipt,signature,publisherKey);signed=true;}else{receiptManifest=JsonSerializer.Deserialize<PackageManifest>(receipt,PackageVerifier.Json);if(receiptManifest!=null)PackageVerifier.ValidateManifest(receiptManifest);}}}
   catch(Exception e) when(e is JsonException or ArgumentException or InvalidDataException or FormatException){receiptManifest=null;}
   // A product counts as managed only if its id, kind, folder destination, vendor, name and version
   // all agree with the receipt.
@@ -60,25 +60,25 @@ public sealed class InstalledInventory(RemoteDevice remote,byte[] publisherKey){
   // Unmanaged products lose the manifest and signed flag. The name falls back to the descriptor or
   // the folder name.
   if(managed){name=receiptManifest!.Name;version=receiptManifest.Version;}else{receiptManifest=null;signed=false;
-   try{using var doc=JsonDocument.Parse(B("descriptor"));if(doc.RootElement.ValueKind==JsonValueKind.Object&&doc.RootElement.TryGetProperty("name",out var nameProperty)&&nameProperty.ValueKind==JsonValueKind.String&&nameProperty.GetString() is {Length:>0 and <=120} parsedName&&!parsedName.Any(char.IsControl))name=parsedName;if(doc.RootElement.ValueKind==JsonValueKind.Object&&doc.RootElement.TryGetProperty("version",out var v)&&v.ValueKind==JsonValueKind.String&&v.GetString() is {Length:>0 and <=80} parsedVersion&&!parsedVersion.Any(char.IsControl))version=parsedVersion;}catch(JsonException){}
+   try{using var doc=JsonDocument.Parse(Decoded("descriptor"));if(doc.RootElement.ValueKind==JsonValueKind.Object&&doc.RootElement.TryGetProperty("name",out var nameProperty)&&nameProperty.ValueKind==JsonValueKind.String&&nameProperty.GetString() is {Length:>0 and <=120} parsedName&&!parsedName.Any(char.IsControl))name=parsedName;if(doc.RootElement.ValueKind==JsonValueKind.Object&&doc.RootElement.TryGetProperty("version",out var v)&&v.ValueKind==JsonValueKind.String&&v.GetString() is {Length:>0 and <=80} parsedVersion&&!parsedVersion.Any(char.IsControl))version=parsedVersion;}catch(JsonException){}
   }
   var links=new List<string>();
   // Links are kept only when the link is inside the product folder and the target is absolute.
-  foreach(var link in fields.Where(p=>p[0]=="link")){try{var parts=link[1].Split(':',2);if(parts.Length!=2)continue;var lk=System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(parts[0]));var rt=System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(parts[1])).TrimEnd('\r','\n');if(lk.StartsWith(path+"/",StringComparison.Ordinal)&&rt.StartsWith('/')&&!lk.Any(char.IsControl)&&!rt.Any(char.IsControl))links.Add(lk+" → "+rt);}catch(FormatException){}}
+  foreach(var link in fields.Where(p=>p[0]=="link")){try{var parts=link[1].Split(':',2);if(parts.Length!=2)continue;var linkPath=System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(parts[0]));var target=System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(parts[1])).TrimEnd('\r','\n');if(linkPath.StartsWith(path+"/",StringComparison.Ordinal)&&target.StartsWith('/')&&!linkPath.Any(char.IsControl)&&!target.Any(char.IsControl))links.Add(linkPath+" → "+target);}catch(FormatException){}}
   // The du output is in KiB. NumberStyles.None rejects signs and spaces. The upper bound keeps the
   // result in range: 9007199254740991 × 1024 = 9223372036854774784, below long.MaxValue.
   long? size=long.TryParse(Field("size"),System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out var kib)&&kib>=0&&kib<=9007199254740991L?kib*1024:null;
-  var transaction=managed?InstallDates.Parse(T("dates"),productId,version,T("transaction").Trim()):null;
-  return new InstalledProduct(drive,path,name,version,kind,managed?productId:null,managed,size,transaction,receiptManifest,signed,links){NativeIdentity=NativePluginIdentity.Parse(B("descriptor"))};
+  var dates=managed?InstallDates.Parse(Text("dates"),productId,version,Text("transaction").Trim()):null;
+  return new InstalledProduct(drive,path,name,version,kind,managed?productId:null,managed,size,dates,receiptManifest,signed,links){NativeIdentity=NativePluginIdentity.Parse(Decoded("descriptor"))};
  } 
  public async Task<IReadOnlyList<InstalledProduct>> ReadAsync(DeviceInfo expected,CancellationToken token)
- {(var now,var drives)=await _remote.ProbeAsync(token);PackageVerifier.Require(now==expected,UiText.Get("Устройство изменилось. Подключись заново."));
+ {(var device,var drives)=await _remote.ProbeAsync(token);PackageVerifier.Require(device==expected,UiText.Get("Устройство изменилось. Подключись заново."));
   // More than 256 entries on one drive aborts the whole read.
   var products=new List<InstalledProduct>();foreach(var drive in drives){var lines=(await _remote.RunAsync(ListScript(drive),token,60,4*1024*1024)).Split('\n',StringSplitOptions.RemoveEmptyEntries);PackageVerifier.Require(lines.Length<=256,UiText.Get("Слишком много продуктов. Проверка каталога остановлена."));
-   foreach(var line in lines){var entries=System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(line)).Split('\0',StringSplitOptions.RemoveEmptyEntries);PackageVerifier.Require(entries.Length<=256,UiText.Get("Слишком много продуктов. Проверка каталога остановлена."));foreach(var entry in entries){token.ThrowIfCancellationRequested();
+   foreach(var line in lines){var entries=System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(line)).Split('\0',StringSplitOptions.RemoveEmptyEntries);PackageVerifier.Require(entries.Length<=256,UiText.Get("Слишком много продуктов. Проверка каталога остановлена."));foreach(var path in entries){token.ThrowIfCancellationRequested();
     // A folder name with a control character is no product path, so that entry alone is passed over.
-    if(entry.Any(char.IsControl))continue;
-    string path=entry;var item=Parse(drive,path,await _remote.RunAsync(DetailScript(drive,path),token,90,12*1024*1024),_publisher);
+    if(path.Any(char.IsControl))continue;
+    var item=Parse(drive,path,await _remote.RunAsync(DetailScript(drive,path),token,90,12*1024*1024),_publisher);
     // Previews are read only for signed receipts. The script prints nothing if any path component
     // is a symlink. The bytes must match the signed size and lowercase SHA-256; otherwise the
     // product is kept without a preview.

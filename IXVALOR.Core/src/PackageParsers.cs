@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using PackageIo = System.IO;
 
 namespace IXVALOR.Core;
 
@@ -18,10 +17,10 @@ public static class NativeSkinPanel
   /// </summary>
   public const int MaximumTuiBytes = 16_777_216;
 
-  private static string S(JsonElement value, string key) =>
+  private static string Text(JsonElement value, string key) =>
     value.ValueKind == JsonValueKind.Object && value.TryGetProperty(key, out var v)
     && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
-  private static JsonElement P(JsonElement value, string key) =>
+  private static JsonElement Property(JsonElement value, string key) =>
     value.ValueKind == JsonValueKind.Object && value.TryGetProperty(key, out var v) ? v : default;
 
   /// <summary>
@@ -47,11 +46,11 @@ public static class NativeSkinPanel
     {
       // Nesting deeper than 64 throws JsonException, which the catch below turns into null.
       using var document = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = 64 });
-      var page = P(document.RootElement, "pageData"); var tabs = P(page, "tabs");
+      var page = Property(document.RootElement, "pageData"); var tabs = Property(page, "tabs");
       if (tabs.ValueKind != JsonValueKind.Array || tabs.GetArrayLength() == 0) return null;
       var tab = tabs[0];
       var definitions = new Dictionary<string, JsonElement>(StringComparer.Ordinal);
-      var localDefinitions = P(P(page, "componentDefinitions"), "localComponentDefinitions");
+      var localDefinitions = Property(Property(page, "componentDefinitions"), "localComponentDefinitions");
       if (localDefinitions.ValueKind == JsonValueKind.Array)
       {
         // More than 12000 local definitions is refused outright.
@@ -59,15 +58,15 @@ public static class NativeSkinPanel
         foreach (var entry in localDefinitions.EnumerateArray())
         {
           // The first definition wins for a duplicate key. Entries without a key are ignored.
-          var name = S(entry, "key"); if (name.Length > 0) definitions.TryAdd(name, P(entry, "value"));
+          var name = Text(entry, "key"); if (name.Length > 0) definitions.TryAdd(name, Property(entry, "value"));
         }
       }
-      var definition = P(tab, "componentDefinition");
+      var definition = Property(tab, "componentDefinition");
       // An inline definition takes precedence. If the name is unknown, a default element results,
       // Collect adds nothing, and the empty layer list makes Parse return null.
-      if (definition.ValueKind != JsonValueKind.Object) definition = definitions.GetValueOrDefault(S(tab, "componentName"));
+      if (definition.ValueKind != JsonValueKind.Object) definition = definitions.GetValueOrDefault(Text(tab, "componentName"));
       // The initial size must start at the origin, as in "0 0 w h".
-      if (!Bounds(S(tab, "initialSize"), out var values) || values[0] != 0 || values[1] != 0) return null;
+      if (!Bounds(Text(tab, "initialSize"), out var values) || values[0] != 0 || values[1] != 0) return null;
       int width = values[2], height = values[3];
       // 4096x2048 (8,388,608) passes, while 4096x4096 is refused by the area cap.
       if (width is < 320 or > 4096 || height is < 160 or > 4096 || (long)width * height > 8_388_608) return null;
@@ -78,31 +77,31 @@ public static class NativeSkinPanel
         // The node count is shared across all recursion, so at most 256 component objects are
         // visited in total.
         if (depth > 8 || c.ValueKind != JsonValueKind.Object || ++nodes > 256) return;
-        var bg = P(P(c, "backgroundData"), "unfocussed");
+        var bg = Property(Property(c, "backgroundData"), "unfocussed");
         // A colour only counts when its top alpha byte is non-zero (e.g. "FF202020"). A later node
         // overwrites an earlier one.
-        if (uint.TryParse(S(bg, "colour"), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var bgValue) && (bgValue >> 24) != 0) background = bgValue;
+        if (uint.TryParse(Text(bg, "colour"), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var bgValue) && (bgValue >> 24) != 0) background = bgValue;
         // A background image always spans the whole canvas.
-        var image = S(bg, "image"); if (SafeImage(image)) layers.Add(new(image, 0, 0, width, height));
-        var components = P(c, "componentsData");
+        var image = Text(bg, "image"); if (SafeImage(image)) layers.Add(new(image, 0, 0, width, height));
+        var components = Property(c, "componentsData");
         if (components.ValueKind != JsonValueKind.Array) return;
         foreach (var entry in components.EnumerateArray())
         {
-          var bounds = P(entry, "bounds");
+          var bounds = Property(entry, "bounds");
           // The sums use long so that x + w cannot overflow. Components extending past the canvas
           // are skipped.
-          if (!Bounds(S(bounds, "bounds"), out values) || values[0] < 0 || values[1] < 0 || values[2] <= 0 || values[3] <= 0
+          if (!Bounds(Text(bounds, "bounds"), out values) || values[0] < 0 || values[1] < 0 || values[2] <= 0 || values[3] <= 0
               || values[0] + (long)values[2] > width || values[1] + (long)values[3] > height) continue;
-          var part = P(entry, "componentData"); var type = S(part, "type");
+          var part = Property(entry, "componentData"); var type = Text(part, "type");
           if (type == "Image")
           {
             // Only static, always visible, single-frame image components are flattened.
-            var data = P(part, "data"); image = S(data, "image");
-            var frames = P(data, "numFrames"); var handles = P(bounds, "additionalInvalidatingHandles");
-            if (S(data, "imageType") is "" or "Regular" && S(data, "handleName").Length == 0
+            var data = Property(part, "data"); image = Text(data, "image");
+            var frames = Property(data, "numFrames"); var handles = Property(bounds, "additionalInvalidatingHandles");
+            if (Text(data, "imageType") is "" or "Regular" && Text(data, "handleName").Length == 0
                 && (frames.ValueKind != JsonValueKind.Number || !frames.TryGetInt32(out var frameCount) || frameCount <= 1)
                 && (handles.ValueKind != JsonValueKind.Array || handles.GetArrayLength() == 0)
-                && S(bounds, "whenVisible") is "" or "Always"
+                && Text(bounds, "whenVisible") is "" or "Always"
                 && SafeImage(image) && values[2] >= 320 && values[3] >= 32)
               layers.Add(new(image, values[0], values[1], values[2], values[3]));
           }
@@ -164,9 +163,9 @@ public static class NativePreviewPackages
     PackageVerifier.Require(PackageVerifier.SafePath(relative), "Invalid local preview path");
     var path = Path.GetFullPath(directory);
     for (var ancestor = new DirectoryInfo(path); ancestor is not null; ancestor = ancestor.Parent)
-      PackageVerifier.Require(!ancestor.Attributes.HasFlag(PackageIo.FileAttributes.ReparsePoint), "Linked preview root refused");
+      PackageVerifier.Require(!ancestor.Attributes.HasFlag(FileAttributes.ReparsePoint), "Linked preview root refused");
     foreach (var part in relative.Split('/')) { path = Path.Combine(path, part);
-      PackageVerifier.Require(!File.GetAttributes(path).HasFlag(PackageIo.FileAttributes.ReparsePoint), "Linked preview resource refused"); }
+      PackageVerifier.Require(!File.GetAttributes(path).HasFlag(FileAttributes.ReparsePoint), "Linked preview resource refused"); }
     using var input = File.OpenRead(path);
     PackageVerifier.Require(input.Length <= maximum, "Preview resource too large");
     using var memory = new MemoryStream(); var buffer = new byte[64 * 1024]; int n;
@@ -186,10 +185,10 @@ public static class NativePreviewPackages
       token.ThrowIfCancellationRequested();
       // The whole scan aborts after 6000 directories.
       if (++visited > 6000) throw new InvalidDataException(UiText.Get("Для поиска превью выбери более узкую папку."));
-      if (File.GetAttributes(current.Path).HasFlag(PackageIo.FileAttributes.ReparsePoint)) continue;
+      if (File.GetAttributes(current.Path).HasFlag(FileAttributes.ReparsePoint)) continue;
       // Native descriptors may be present without a skin directory; never require Plugin Skins.
       NativePluginIdentity? direct = null; try { direct = NativePluginIdentity.Parse(ReadLocal(current.Path, "plugin.json", 64 * 1024)); }
-      catch (Exception error) when (error is PackageIo.IOException or InvalidDataException or UnauthorizedAccessException) { direct = null; }
+      catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException) { direct = null; }
       if (direct is not null)
       {
         yield return new DirectoryPackage(current.Path, direct);
@@ -197,7 +196,7 @@ public static class NativePreviewPackages
         // subfolders below it are examined.
         if (File.Exists(Path.Combine(current.Path, "Plugin Skins/TUI.json"))) continue;
       }
-      foreach (var file in Directory.EnumerateFiles(current.Path, "*", new EnumerationOptions { AttributesToSkip = PackageIo.FileAttributes.ReparsePoint, IgnoreInaccessible = true })
+      foreach (var file in Directory.EnumerateFiles(current.Path, "*", new EnumerationOptions { AttributesToSkip = FileAttributes.ReparsePoint, IgnoreInaccessible = true })
         .Where(static f => Path.GetExtension(f).Equals(".zip", StringComparison.OrdinalIgnoreCase) && !Path.GetFileName(f).StartsWith("._")))
       {
         if (++archives > 2000) throw new InvalidDataException(UiText.Get("Для поиска превью выбери более узкую папку."));
@@ -217,7 +216,7 @@ public static class NativePreviewPackages
             if (NativePluginIdentity.Parse(memory.ToArray()) is { } identity) matches.Add((entry.FullName[..^"plugin.json".Length], identity));
           }
         }
-        catch (Exception error) when (error is PackageIo.IOException or InvalidDataException or UnauthorizedAccessException) { }
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException) { }
         // C# forbids yield return inside a try with a catch, so matches are gathered first and
         // yielded here. Each package reopens the archive itself.
         foreach (var (prefix, identity) in matches)
@@ -229,7 +228,7 @@ public static class NativePreviewPackages
       }
       // Traversal descends at most nine levels and skips dot-folders and the listed names.
       if (current.Depth < 9)
-        foreach (var child in Directory.EnumerateDirectories(current.Path, "*", new EnumerationOptions { AttributesToSkip = PackageIo.FileAttributes.ReparsePoint, IgnoreInaccessible = true })
+        foreach (var child in Directory.EnumerateDirectories(current.Path, "*", new EnumerationOptions { AttributesToSkip = FileAttributes.ReparsePoint, IgnoreInaccessible = true })
           .Where(c => !Path.GetFileName(c)[0].Equals('.') && !skip.Contains(Path.GetFileName(c)))) pending.Enqueue((child, current.Depth + 1));
     }
   }

@@ -119,11 +119,11 @@ public static class Secrets
     /// Security exports kSec* constants as pointer variables, so the export address must be
     /// dereferenced to get the CFStringRef.
     /// </summary>
-    private static IntPtr C(string key) => Marshal.ReadIntPtr(NativeLibrary.GetExport(NativeLibrary.Load(SEC), key));
+    private static IntPtr SecurityConstant(string key) => Marshal.ReadIntPtr(NativeLibrary.GetExport(NativeLibrary.Load(SEC), key));
     /// <summary>
     /// 0x08000100 is kCFStringEncodingUTF8.
     /// </summary>
-    private static IntPtr S(string value) => CFStringCreateWithCString(IntPtr.Zero, value, 0x08000100);
+    private static IntPtr CreateString(string value) => CFStringCreateWithCString(IntPtr.Zero, value, 0x08000100);
     /// <summary>
     /// The CFType callbacks make the dictionary retain its keys and values, so callers may release
     /// their own references after insertion.
@@ -131,18 +131,18 @@ public static class Secrets
     private static IntPtr Dictionary() => CFDictionaryCreateMutable(IntPtr.Zero, 0,
         NativeLibrary.GetExport(NativeLibrary.Load(CF), "kCFTypeDictionaryKeyCallBacks"),
         NativeLibrary.GetExport(NativeLibrary.Load(CF), "kCFTypeDictionaryValueCallBacks"));
-    private static void Text(IntPtr q, string key, string value) { var v = S(value); try { CFDictionarySetValue(q, C(key), v); } finally { CFRelease(v); } }
-    private static IntPtr MacQuery(string account) { var q = Dictionary(); CFDictionarySetValue(q, C("kSecClass"), C("kSecClassGenericPassword")); Text(q, "kSecAttrService", Service); Text(q, "kSecAttrAccount", account); return q; }
+    private static void Text(IntPtr q, string key, string value) { var v = CreateString(value); try { CFDictionarySetValue(q, SecurityConstant(key), v); } finally { CFRelease(v); } }
+    private static IntPtr MacQuery(string account) { var q = Dictionary(); CFDictionarySetValue(q, SecurityConstant("kSecClass"), SecurityConstant("kSecClassGenericPassword")); Text(q, "kSecAttrService", Service); Text(q, "kSecAttrAccount", account); return q; }
     private static void MacSet(string account, string value)
     {
         var q = MacQuery(account); var attrs = Dictionary(); var data = Encoding.UTF8.GetBytes(value); var d = CFDataCreate(IntPtr.Zero, data, data.Length);
         try
         {
-            CFDictionarySetValue(attrs, C("kSecValueData"), d);
+            CFDictionarySetValue(attrs, SecurityConstant("kSecValueData"), d);
             // It tries to update first so that an account keeps a single item. Only when none
             // exists (-25300) is the data put into the query and added.
             var status = SecItemUpdate(q, attrs);
-            if (status == -25300) { CFDictionarySetValue(q, C("kSecValueData"), d); status = SecItemAdd(q, IntPtr.Zero); }
+            if (status == -25300) { CFDictionarySetValue(q, SecurityConstant("kSecValueData"), d); status = SecItemAdd(q, IntPtr.Zero); }
             if (status != 0) throw new InvalidOperationException(UiText.Get("Не удалось сохранить пароль в Keychain: ") + status);
         }
         finally { CFRelease(d); CFRelease(attrs); CFRelease(q); Array.Clear(data); }
@@ -152,10 +152,10 @@ public static class Secrets
         var q = MacQuery(account);
         try
         {
-            CFDictionarySetValue(q, C("kSecReturnData"), Marshal.ReadIntPtr(NativeLibrary.GetExport(NativeLibrary.Load(CF), "kCFBooleanTrue")));
+            CFDictionarySetValue(q, SecurityConstant("kSecReturnData"), Marshal.ReadIntPtr(NativeLibrary.GetExport(NativeLibrary.Load(CF), "kCFBooleanTrue")));
             // The lookup fails instead of prompting, and that failure is reported as a request to
             // enter the password again.
-            CFDictionarySetValue(q, C("kSecUseAuthenticationUI"), C("kSecUseAuthenticationUIFail"));
+            CFDictionarySetValue(q, SecurityConstant("kSecUseAuthenticationUI"), SecurityConstant("kSecUseAuthenticationUIFail"));
             var result = SecItemCopyMatching(q, out var data);
             if (result == -25300) return null;
             if (result != 0) throw new InvalidOperationException(UiText.Get("Нет доступа к сохранённому паролю. Введи его снова. Keychain: ") + result);
