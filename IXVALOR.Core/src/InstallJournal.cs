@@ -44,7 +44,7 @@ public static class InstallJournal
             UiText.Get("Повреждённый список восстановления."));
         foreach (var package in root.Packages)
         {
-            PackageVerifier.Require(System.Text.RegularExpressions.Regex.IsMatch(package.Id, "^ab-[a-z0-9][a-z0-9-]{0,70}$") &&
+            PackageVerifier.Require(Regex.IsMatch(package.Id, "^ab-[a-z0-9][a-z0-9-]{0,70}$") &&
                 Version.TryParse(package.Version, out _) &&
                 PackageVerifier.SafePath(package.Folder) && !package.Folder.Contains('/') &&
                 package.Vendor == "AB Visual Studio",

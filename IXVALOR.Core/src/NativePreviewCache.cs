@@ -29,7 +29,7 @@ try{
 var stem=product.NativeIdentity.Key(Path.GetFileName(product.Path));
 var entry=JsonSerializer.Deserialize<NativePreviewEntry>(NativePreviewPackages.ReadLocal(directory,stem+".json",131072),PackageVerifier.Json);
 if(entry?.Identity!=product.NativeIdentity||entry.ProductFolder!=Path.GetFileName(product.Path)||!Regex.IsMatch(entry.ImageSha256,"^[a-f0-9]{64}$")||entry.Kind!="local-native-skin")return product;
-var png=NativePreviewPackages.ReadLocal(directory,stem+".png",8*1024*1024);PackageVerifier.ValidatePreview(png);
+var png=NativePreviewPackages.ReadLocal(directory,stem+".png",PackageVerifier.MaximumPreviewBytes);PackageVerifier.ValidatePreview(png);
 return Hash(png)==entry.ImageSha256?product with{PreviewPng=png,PreviewKind="local-native-skin",PreviewSource=entry.Source,PreviewHash=entry.ImageSha256}:product;
 }catch(Exception ex)when(ex is IOException||ex is InvalidDataException||ex is UnauthorizedAccessException||ex is JsonException||ex is ArgumentException){return product;}
 }
@@ -44,13 +44,13 @@ if(!products.Any(p=>p.NativeIdentity==package.Identity&&Path.GetFileName(p.Path)
 // the earlier attempt failed.
 var key=package.Identity.Key(package.ProductFolder);seen.Add(key);if(imported.Contains(key))continue;
 try{
-var panel=NativeSkinPanel.Parse(package.Read("Plugin Skins/TUI.json",16*1024*1024));if(panel==null)continue;
+var panel=NativeSkinPanel.Parse(package.Read("Plugin Skins/TUI.json",NativeSkinPanel.MaximumTuiBytes));if(panel==null)continue;
 var assets=new Dictionary<string,byte[]>(StringComparer.Ordinal);
 // The first full-canvas layer with matching pixel size replaces every other layer. If none
 // qualifies, all layers are loaded below. A layer that fails to read is passed over.
 foreach(var layer in panel.Layers.Where(l=>l.X==0&&l.Y==0&&l.Width==panel.Width&&l.Height==panel.Height))
 try{
-var bytes=package.Read("Plugin Skins/"+layer.Image,8*1024*1024);PackageVerifier.ValidatePreview(bytes);
+var bytes=package.Read("Plugin Skins/"+layer.Image,PackageVerifier.MaximumPreviewBytes);PackageVerifier.ValidatePreview(bytes);
 // Bytes 16–19 and 20–23 of a PNG hold the IHDR width and height, so a layer whose pixel size
 // differs from the panel is skipped.
 if(BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(16,4))!=panel.Width||BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(20,4))!=panel.Height)continue;
@@ -58,7 +58,7 @@ panel=panel with{Layers=[layer]};assets.Add(layer.Image,bytes);break;
 }catch(Exception ex)when(ex is IOException||ex is InvalidDataException||ex is UnauthorizedAccessException){}
 var bounded=assets.Values.Sum(b=>(long)b.Length);
 // The 32 MiB total counts the layer already chosen, on top of the 8 MiB limit per image.
-foreach(var layer in panel.Layers){if(layer.Image is null||assets.ContainsKey(layer.Image))continue;token.ThrowIfCancellationRequested();var bytes=package.Read("Plugin Skins/"+layer.Image,8*1024*1024);PackageVerifier.ValidatePreview(bytes);bounded+=bytes.Length;PackageVerifier.Require(bounded<=32L*1024*1024,"Native preview assets exceed memory bound");assets.Add(layer.Image,bytes);}
+foreach(var layer in panel.Layers){if(layer.Image is null||assets.ContainsKey(layer.Image))continue;token.ThrowIfCancellationRequested();var bytes=package.Read("Plugin Skins/"+layer.Image,PackageVerifier.MaximumPreviewBytes);PackageVerifier.ValidatePreview(bytes);bounded+=bytes.Length;PackageVerifier.Require(bounded<=32L*1024*1024,"Native preview assets exceed memory bound");assets.Add(layer.Image,bytes);}
 var image=render(panel,assets);PackageVerifier.ValidatePreview(image);
 var entry=new NativePreviewEntry(package.Identity,package.ProductFolder,Hash(image),panel.TuiSha256,package.Source,panel.Layers,assets.ToDictionary(p=>p.Key,p=>Hash(p.Value)),"local-native-skin");
 Atomic(key+".png",image);Atomic(key+".json",JsonSerializer.SerializeToUtf8Bytes(entry,PackageVerifier.Json));imported.Add(key);

@@ -65,7 +65,7 @@ public static class PackageVerifier
         // then go back to 0, because hashing leaves it at the end.
         var archiveHash = Hash(fs, token);
         fs.Position = 0;
-        using var zip = new System.IO.Compression.ZipArchive(fs, System.IO.Compression.ZipArchiveMode.Read);
+        using var zip = new ZipArchive(fs, ZipArchiveMode.Read);
         // The upper bound matches the manifest limit of 199998 files plus manifest.json and
         // manifest.sig.
         Require(zip.Entries.Count > 1 && zip.Entries.Count <= 200000, UiText.Get("Слишком много файлов в пакете."));

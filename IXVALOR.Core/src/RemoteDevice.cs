@@ -98,7 +98,7 @@ done";
   if(WriteGuard!=null)await RunAsync(":",token); if(Sftp!=null&&Sftp.IsConnected)Sftp.DeleteFile(path);else await RunAsync("rm -f "+Quote(path),token);}
  public async Task UploadAsync(Stream stream,string path,CancellationToken token,IProgress<long>? progress=null){
   if(WriteGuard!=null)await RunAsync(":",token); if(Sftp!=null&&Sftp.IsConnected){
-   var report=progress==null?null:new Progress<Renci.SshNet.UploadFileProgressReport>(r=>progress.Report((long)r.TotalBytesUploaded));
+   var report=progress==null?null:new Progress<UploadFileProgressReport>(r=>progress.Report((long)r.TotalBytesUploaded));
    await Sftp.UploadFileAsync(stream,path,false,report,token);return;}
   // A null WriteGuard concatenates as empty. umask 077 creates the file readable only by its
   // owner.

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -32,8 +31,7 @@ public sealed partial class ScreenBridge(RemoteDevice remote)
         var ready = lines.Any(line => line.Trim() == "BRIDGE_SOCKET_READY");
         if (ready)
         {
-            var hashOutput = await remote.RunAsync("sha256sum " + RemoteDevice.Quote(Library) + " | cut -d ' ' -f 1", token);
-            var actualLibrary = hashOutput.Trim();
+            var actualLibrary = (await remote.RunAsync("sha256sum " + RemoteDevice.Quote(Library) + " | cut -d ' ' -f 1", token)).Trim();
             var durable = await remote.RunAsync(
                 "if [ -f " + RemoteDevice.Quote(Config) + " ] && [ ! -L " + RemoteDevice.Quote(Config) + " ] && grep -qxF 'RuntimeDirectory=ixvalor-screen' " + RemoteDevice.Quote(Config) + " && grep -qxF 'RuntimeDirectoryMode=0700' " + RemoteDevice.Quote(Config) + "; then echo DURABLE; fi",
                 token);
@@ -53,7 +51,7 @@ public sealed partial class ScreenBridge(RemoteDevice remote)
             "umask 077\nmkdir " + Quote(directory), token);
         try
         {
-            await using var binary = typeof(ScreenBridge).GetTypeInfo().Assembly.GetManifestResourceStream("IXVALOR.Core.Assets.bridge-probe-armv7")
+            await using var binary = typeof(ScreenBridge).Assembly.GetManifestResourceStream("IXVALOR.Core.Assets.bridge-probe-armv7")
                 ?? throw new IOException("Missing controls check helper.");
             await remote.UploadAsync(binary, directory + "/probe", token);
             var ready = await remote.RunAsync(
@@ -100,22 +98,15 @@ public sealed partial class ScreenBridge(RemoteDevice remote)
             "set -eu\numask 077\ntest ! -L /data\n" +
             "test ! -L /data/IXVALOR-Screen\nmkdir -p /data/IXVALOR-Screen\n" +
             "mkdir " + Quote(stage), token);
-        try
+        using var bytes = new MemoryStream(payload, false);
+        await remote.UploadAsync(bytes, stage + "/controls.so", token);
+        await remote.RunAsync(BuildInstallScript(stage, inspected.Preload, inspected.Environment), CancellationToken.None, 120);
+        for (var attempt = 0; attempt < 30; attempt++)
         {
-            using var bytes = new MemoryStream(payload, false);
-            await remote.UploadAsync(bytes, stage + "/controls.so", token);
-            await remote.RunAsync(BuildInstallScript(stage, inspected.Preload, inspected.Environment), CancellationToken.None, 120);
-            for (var attempt = 0; attempt < 30; attempt++)
-            {
-                if ((await InspectAsync(CancellationToken.None)).Ready) return;
-                await Task.Delay(1000);
-            }
-            throw new IOException($"MPC restarted, but Screen controls did not become ready. The previous files are retained in {stage}");
+            if ((await InspectAsync(CancellationToken.None)).Ready) return;
+            await Task.Delay(1000);
         }
-        catch
-        {
-            throw;
-        }
+        throw new IOException($"MPC restarted, but Screen controls did not become ready. The previous files are retained in {stage}");
     }
 
     public static string BuildInstallScript(string stage, string preload, string? environment = null)

@@ -27,7 +27,7 @@ public static class TransactionScripts
         var lockPath = mount + "/.ixvalor/install.lock";
         // A fresh name per run keeps files displaced by a repeated recovery from colliding with
         // earlier ones.
-        var displaced = System.Guid.NewGuid().ToString("N");
+        var displaced = Guid.NewGuid().ToString("N");
         // The lock is a directory because mkdir is atomic. A leftover lock is removed only when it
         // names this transaction and its pid is no longer alive. check_path refuses a symlink at
         // any ancestor: /a/b checks /a/b, then /a.

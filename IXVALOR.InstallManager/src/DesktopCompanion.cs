@@ -11,7 +11,7 @@ namespace IXVALOR.App;
 /// <summary>Embedded, independent desktop-screen installer and launcher.</summary>
 internal static class DesktopCompanion
 {
-    const string Product = "com.prinovia.mpcscreen";
+    const string Product = DesktopScreenPolicy.Product;
     /// <summary>
     /// Set together only once a complete backup exists, and cleared together. RestoreUpgrade and
     /// CompleteUpgrade each act at most once per backup.
