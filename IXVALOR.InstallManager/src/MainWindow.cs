@@ -22,9 +22,9 @@ public partial class MainWindow : Window
     private readonly string dataPath;
     private readonly ProfileStore profiles;
     private readonly Button settingsButton = new();
-    private readonly TextBlock headerCaption = T("", 12, true);
-    private readonly TextBlock sideCaption = T("", 10, true);
-    private readonly TextBlock sideProducts = T("", 10, true);
+    private readonly TextBlock headerCaption = Text("", 12, true);
+    private readonly TextBlock sideCaption = Text("", 10, true);
+    private readonly TextBlock sideProducts = Text("", 10, true);
     private string languagePreference = "system";
     private readonly byte[] publisherKey = Art.Bytes("PublisherPublicKey.bin");
     private readonly ContentControl pageHost = new();
@@ -236,7 +236,7 @@ public partial class MainWindow : Window
             // already match the chosen profile at this point, so the reset above does not trigger.
             address.Text = host; secret.Text = password; keep.IsChecked = remember; portBox.Value = port;
         };
-        var keyLabel = T(keyFile == "" ? UiText.Get("Ключ не выбран") : Path.GetFileName(keyFile), 12, true);
+        var keyLabel = Text(keyFile == "" ? UiText.Get("Ключ не выбран") : Path.GetFileName(keyFile), 12, true);
         var chooseKeyButton = AsyncButton(UiText.Get("Выбрать ключ SSH…"), async () =>
         {
             var files = await StorageProvider.OpenFilePickerAsync(new()
@@ -253,7 +253,7 @@ public partial class MainWindow : Window
         var advanced = new Expander
         {
             Header = UiText.Get("Дополнительно: порт и ключ SSH"),
-            Content = Stack(T(UiText.Get("Порт SSH"), 12, true), portBox, chooseKeyButton, keyLabel)
+            Content = Stack(Text(UiText.Get("Порт SSH"), 12, true), portBox, chooseKeyButton, keyLabel)
         };
         var forget = AsyncButton(UiText.Get("Забыть выбранный MPC"), async () =>
         {
@@ -273,7 +273,7 @@ public partial class MainWindow : Window
         forget.IsVisible = selectedProfile is not null;
         var left = Stack(
             Heading(UiText.Get("Найдём ваш MPC")),
-            T(UiText.Get("Включи MPC и подключи его к той же сети, что и компьютер."), 14, true),
+            Text(UiText.Get("Включи MPC и подключи его к той же сети, что и компьютер."), 14, true),
             devices,
             AsyncButton(UiText.Get("Найти MPC в сети"), () => Work(
                 UiText.Get("Ищем MPC в локальной сети…"),
@@ -285,7 +285,7 @@ public partial class MainWindow : Window
                         : UiText.Get("MPC не найден. Проверь сеть или введи адрес вручную.");
                 })),
             address,
-            T(UiText.Get("Доступ для установки · SSH"), 12, true),
+            Text(UiText.Get("Доступ для установки · SSH"), 12, true),
             secret,
             keep,
             advanced,
@@ -293,8 +293,8 @@ public partial class MainWindow : Window
             forget);
         var right = Stack(Hero(225),
             Heading(UiText.Get("Всё начинается с подключения")),
-            T(UiText.Get("На MPC открой Preferences → Enhancements и включи нужные функции. Developer Mode запускает доступ для установки по сети."), 14, true),
-            T(UiText.Get("Сначала оставь SSH-пароль пустым. Если для SSH уже настроен пароль, введи его. Код из настроек Remote Screen используется штатным просмотрщиком Akai."), 13, true),
+            Text(UiText.Get("На MPC открой Preferences → Enhancements и включи нужные функции. Developer Mode запускает доступ для установки по сети."), 14, true),
+            Text(UiText.Get("Сначала оставь SSH-пароль пустым. Если для SSH уже настроен пароль, введи его. Код из настроек Remote Screen используется штатным просмотрщиком Akai."), 13, true),
             AsyncButton(UiText.Get("Как подготовить MPC · по шагам"), async () =>
                 await Dialogs.Confirm(
                     this,
@@ -380,11 +380,11 @@ public partial class MainWindow : Window
                 };
                 chooser.Children.Add(ProductCard(
                     ProductPreview(p.PreviewPng, p.ArchiveHash),
-                    Stack(check, T(kind + " · " + Size(p.Bytes) + UiText.Get(" · подпись AB проверена"), 12, true))));
+                    Stack(check, Text(kind + " · " + Size(p.Bytes) + UiText.Get(" · подпись AB проверена"), 12, true))));
             }
-            else chooser.Children.Add(Panel(Stack(T(entry.FileName), T(entry.Error, 12, true))));
+            else chooser.Children.Add(Panel(Stack(Text(entry.FileName), Text(entry.Error, 12, true))));
         }
-        if (packages.Count == 0) chooser.Children.Add(T(
+        if (packages.Count == 0) chooser.Children.Add(Text(
             UiText.Get("Выбери папку или несколько файлов. Программа сама проверит совместимость и покажет, что можно установить."),
             15,
             true));
@@ -406,11 +406,11 @@ public partial class MainWindow : Window
         }, true);
         return Panel(Scroll(Stack(
             Heading(UiText.Get("Ваши продукты для MPC")),
-            T(UiText.Get("Плагины, синтезаторы, библиотеки и экспеншены"), 14, true),
+            Text(UiText.Get("Плагины, синтезаторы, библиотеки и экспеншены"), 14, true),
             chooserButtons,
             chooser,
-            T(UiText.Get("Автоматическая установка работает с подписанными пакетами AB для MPC. Обычный Mac/Windows установщик нельзя перенести на Акай. Неизвестный архив останется без изменений."), 12, true),
-            T(UiText.Get("Загрузочная заставка MPC пока не поддерживается этой сборкой. Рекламные изображения во время установки уже встроены и работают без интернета."), 12, true),
+            Text(UiText.Get("Автоматическая установка работает с подписанными пакетами AB для MPC. Обычный Mac/Windows установщик нельзя перенести на Акай. Неизвестный архив останется без изменений."), 12, true),
+            Text(UiText.Get("Загрузочная заставка MPC пока не поддерживается этой сборкой. Рекламные изображения во время установки уже встроены и работают без интернета."), 12, true),
             next)));
     }
 
@@ -453,7 +453,7 @@ public partial class MainWindow : Window
         // If the selected drive is not in the list, FindIndex returns -1 and nothing is shown as
         // selected.
         var selector = new ComboBox { ItemsSource = choices, SelectedIndex = Array.FindIndex(choices, x => x.Drive == selectedDrive) };
-        TextBlock detail = T("", 13, true);
+        TextBlock detail = Text("", 13, true);
         void Details() => detail.Text = selectedDrive is null
             ? UiText.Get("Выбери накопитель.")
             : UiText.Format("Свободно {0} из {1}\n{2} · {3} · {4}\n{5}",
@@ -515,14 +515,14 @@ public partial class MainWindow : Window
         }, true);
         return Panel(Scroll(Stack(
             Heading(UiText.Get("Куда установить продукты?")),
-            T(UiText.Get("Здесь только накопители подключённого MPC — не диски этого компьютера."), 14, true),
+            Text(UiText.Get("Здесь только накопители подключённого MPC — не диски этого компьютера."), 14, true),
             selector,
             detail,
             scanButton,
             history,
             refreshButton,
-            T(UiText.Get("Большие библиотеки лучше хранить на подходящем SSD, SD или USB-накопителе. Перед копированием программа повторно проверит диск и место для резервной копии."), 14, true),
-            T(UiText.Get("В этой первой версии один выбранный диск используется для всей установки. Папки VST2 Plugins, Expansions и AB Libraries выбираются автоматически по типу подписанного пакета."), 12, true),
+            Text(UiText.Get("Большие библиотеки лучше хранить на подходящем SSD, SD или USB-накопителе. Перед копированием программа повторно проверит диск и место для резервной копии."), 14, true),
+            Text(UiText.Get("В этой первой версии один выбранный диск используется для всей установки. Папки VST2 Plugins, Expansions и AB Libraries выбираются автоматически по типу подписанного пакета."), 12, true),
             next)));
     }
 
@@ -568,12 +568,12 @@ public partial class MainWindow : Window
         recover.IsVisible = pendingTransaction is not null;
         return Panel(Scroll(Stack(
             Heading(UiText.Get("Всё готово к установке")),
-            T(plan.Device.Model + " · OS " + plan.Device.Firmware, 18),
-            T(summary, 16),
-            T(UiText.Get("Накопитель: ") + Path.GetFileName(plan.Drive.Mount)
+            Text(plan.Device.Model + " · OS " + plan.Device.Firmware, 18),
+            Text(summary, 16),
+            Text(UiText.Get("Накопитель: ") + Path.GetFileName(plan.Drive.Mount)
                 + UiText.Get("\nНеобходимо не менее ") + Size(plan.RequiredBytes)
                 + UiText.Get(" с запасом для установки. Размер существующих пользовательских файлов проверяется дополнительно."), 14, true),
-            T(UiText.Get("Программа передаст файлы, сверит контрольные суммы, сохранит прежние версии и перезапустит только приложение MPC. Полное выключение инструмента не требуется."), 14, true),
+            Text(UiText.Get("Программа передаст файлы, сверит контрольные суммы, сохранит прежние версии и перезапустит только приложение MPC. Полное выключение инструмента не требуется."), 14, true),
             saved,
             apply,
             recover,
@@ -617,17 +617,17 @@ public partial class MainWindow : Window
         return Panel(Stack(
             visual,
             Heading(UiText.Get("Ваш новый звук уже близко")),
-            T("AB VISUAL STUDIO", 12, true),
-            T(UiText.Get("Текущий этап и реальный прогресс показаны внизу. Слайды не задерживают установку."), 14, true),
+            Text("AB VISUAL STUDIO", 12, true),
+            Text(UiText.Get("Текущий этап и реальный прогресс показаны внизу. Слайды не задерживают установку."), 14, true),
             controls));
     }
 
     private Control ResultPage() => Panel(Scroll(Stack(
         Hero(250),
         Heading(UiText.Get("Файлы установлены и проверены")),
-        T(string.Join("\n", result?.Products ?? Array.Empty<string>()), 18),
-        T(UiText.Get("Теперь открой External Plugins на MPC и проверь загрузку инструмента и звук. Наличие файлов ещё не подтверждает работу звукового движка."), 14, true),
-        T(UiText.Get("Прежние версии и пользовательские файлы сохранены:\n") + result?.RemoteBackup, 12, true),
+        Text(string.Join("\n", result?.Products ?? Array.Empty<string>()), 18),
+        Text(UiText.Get("Теперь открой External Plugins на MPC и проверь загрузку инструмента и звук. Наличие файлов ещё не подтверждает работу звукового движка."), 14, true),
+        Text(UiText.Get("Прежние версии и пользовательские файлы сохранены:\n") + result?.RemoteBackup, 12, true),
         AsyncButton(UiText.Get("Открыть экран MPC на компьютере"), OpenScreen, true),
         AsyncButton(UiText.Get("Вернуть предыдущую версию"), async () => await Recover(result?.Transaction)),
         AsyncButton(UiText.Get("Сохранить журнал…"), ExportLog),
@@ -776,10 +776,10 @@ public partial class MainWindow : Window
     {
         if (remote is null || device is null) return Panel(Stack(
             Heading(UiText.Get("Установленные продукты")),
-            T(UiText.Get("Подключи MPC, чтобы увидеть установленные продукты и их накопители."), 14, true),
+            Text(UiText.Get("Подключи MPC, чтобы увидеть установленные продукты и их накопители."), 14, true),
             Button(UiText.Get("Подключение"), () => { page = 0; Render(); }, true)));
         var list = new StackPanel { Spacing = 12 };
-        var count = T("", 12, true);
+        var count = Text("", 12, true);
         count.Name = "InstalledResultCount";
         string Library(Dependency dep)
         {
@@ -815,23 +815,23 @@ public partial class MainWindow : Window
                 // therefore never reuses an old bitmap.
                 var artworkKey = previewFromPackage ? matching!.ArchiveHash : item.PreviewPng is null ? item.Path : item.Path + ":" + item.PreviewHash;
                 var available = InstalledUpdates.Find(item, packages.Select(p => p.Package).OfType<VerifiedPackage>());
-                var title = T(item.Name, 18); title.FontWeight = FontWeight.SemiBold;
+                var title = Text(item.Name, 18); title.FontWeight = FontWeight.SemiBold;
                 var text = new StackPanel { Spacing = 5 };
-                text.Children.Add(T(UiText.Get("Версия: ") + (item.Version ?? UiText.Get("неизвестно")) + " · " + (item.Managed ? UiText.Get("Под управлением AB Install Manager") : UiText.Get("Старая / сторонняя установка — не управляется")), 12, true));
-                text.Children.Add(T(UiText.Get("Установлено: ") + FormatDate(item.Dates?.FirstInstalledUtc) + UiText.Get(" · Обновлено: ") + FormatDate(item.Dates?.UpdatedUtc), 12, true));
-                text.Children.Add(T(UiText.Get("Занято на диске: ") + (item.OccupiedBytes is { } occupied ? Size(occupied) : UiText.Get("неизвестно")), 12, true));
-                text.Children.Add(T(UiText.Get("Папка установки: ") + item.Path, 12, true));
+                text.Children.Add(Text(UiText.Get("Версия: ") + (item.Version ?? UiText.Get("неизвестно")) + " · " + (item.Managed ? UiText.Get("Под управлением AB Install Manager") : UiText.Get("Старая / сторонняя установка — не управляется")), 12, true));
+                text.Children.Add(Text(UiText.Get("Установлено: ") + FormatDate(item.Dates?.FirstInstalledUtc) + UiText.Get(" · Обновлено: ") + FormatDate(item.Dates?.UpdatedUtc), 12, true));
+                text.Children.Add(Text(UiText.Get("Занято на диске: ") + (item.OccupiedBytes is { } occupied ? Size(occupied) : UiText.Get("неизвестно")), 12, true));
+                text.Children.Add(Text(UiText.Get("Папка установки: ") + item.Path, 12, true));
                 var libraries = item.Manifest?.Dependencies.Select(Library).ToArray() ?? Array.Empty<string>();
-                text.Children.Add(T(UiText.Get("Библиотеки по манифесту: ") + (libraries.Length == 0 ? UiText.Get("не объявлены") : string.Join("\n", libraries)), 12, true));
-                text.Children.Add(T(UiText.Get("Связанные папки (ссылки): ") + (item.ObservedLinks.Count == 0 ? UiText.Get("не обнаружены") : string.Join("\n", item.ObservedLinks)), 12, true));
+                text.Children.Add(Text(UiText.Get("Библиотеки по манифесту: ") + (libraries.Length == 0 ? UiText.Get("не объявлены") : string.Join("\n", libraries)), 12, true));
+                text.Children.Add(Text(UiText.Get("Связанные папки (ссылки): ") + (item.ObservedLinks.Count == 0 ? UiText.Get("не обнаружены") : string.Join("\n", item.ObservedLinks)), 12, true));
                 if (item.Dates is not null)
-                    text.Children.Add(T(UiText.Get("Даты записаны менеджером по часам компьютера (UTC)."), 11, true));
-                var update = T(available is not null
+                    text.Children.Add(Text(UiText.Get("Даты записаны менеджером по часам компьютера (UTC)."), 11, true));
+                var update = Text(available is not null
                     ? UiText.Get("Доступно локальное обновление: ") + available.Manifest.Version
                     : item.Managed
                         ? UiText.Get("Более новый проверенный локальный пакет не выбран.")
                         : UiText.Get("Обновление требует отдельной проверки старой установки."), 12, available is null);
-                if (artwork is not null) text.Children.Add(T(item.PreviewKind == "local-native-skin" && !previewFromPackage
+                if (artwork is not null) text.Children.Add(Text(item.PreviewKind == "local-native-skin" && !previewFromPackage
                     ? UiText.Get("Оформление из локального native-пакета · статичное превью")
                     : UiText.Get("Подписанное превью пакета"), 11, true));
                 var details = Stack(title, text, update);
@@ -842,7 +842,7 @@ public partial class MainWindow : Window
             // This message appears only when products exist but the filter hides them all. The
             // empty inventory gets its own message below.
             if (filtered.Length == 0 && installedProducts.Count > 0)
-                list.Children.Add(T(UiText.Get("По этому фильтру продукты не найдены."), 14, true));
+                list.Children.Add(Text(UiText.Get("По этому фильтру продукты не найдены."), 14, true));
         }
         var kinds = new[]
         {
@@ -886,7 +886,7 @@ public partial class MainWindow : Window
         ShowProducts();
         // A null read time means the catalog was never read or the last read failed. Otherwise the
         // read succeeded and found nothing.
-        if (installedProducts.Count == 0) list.Children.Add(T(inventoryReadAt is null
+        if (installedProducts.Count == 0) list.Children.Add(Text(inventoryReadAt is null
             ? UiText.Get("Обнови список, чтобы прочитать каталог MPC.")
             : UiText.Get("В известных папках этого MPC продукты не найдены."), 14, true));
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
@@ -895,8 +895,8 @@ public partial class MainWindow : Window
         string read = inventoryReadAt is { } value ? UiText.Get("Каталог прочитан: ") + value.ToLocalTime().ToString("g", CultureInfo.GetCultureInfo(UiText.Language)) : "";
         return Panel(Scroll(Stack(
             Heading(UiText.Get("Установленные продукты")),
-            T(device.Model + " · " + read, 12, true),
-            T(UiText.Get("Публичный каталог обновлений пока не подключён. Статус сравнивается только с выбранными и проверенными пакетами на этом компьютере."), 13, true),
+            Text(device.Model + " · " + read, 12, true),
+            Text(UiText.Get("Публичный каталог обновлений пока не подключён. Статус сравнивается только с выбранными и проверенными пакетами на этом компьютере."), 13, true),
             actions,
             LocalPreviewControls(),
             filters,
@@ -1129,7 +1129,7 @@ public partial class MainWindow : Window
         await writer.WriteAsync(string.Join(Environment.NewLine, log));
     }
 
-    private static TextBlock T(string text, double size = 14, bool muted = false)
+    private static TextBlock Text(string text, double size = 14, bool muted = false)
     {
         var block = new TextBlock
         {
@@ -1141,7 +1141,7 @@ public partial class MainWindow : Window
 
     private static TextBlock Heading(string text)
     {
-        var block = T(text, 27);
+        var block = Text(text, 27);
         block.FontWeight = FontWeight.SemiBold;
         return block;
     }
@@ -1291,7 +1291,7 @@ public partial class MainWindow : Window
                     }))
             }
         };
-        var note = T(roots.Count == 0
+        var note = Text(roots.Count == 0
             ? UiText.Get("Выбери папку с локальными native-пакетами. Установленные старые плагины получат превью только при точном совпадении ID и версии.")
             : UiText.Format("Сохранённых папок этого MPC: {0}.", roots.Count), 11, true);
         if (roots.Count > 0) ToolTip.SetTip(note, string.Join("\n", roots));
@@ -1315,16 +1315,16 @@ public partial class MainWindow : Window
         var screen = DesktopCompanion.Find();
         return Panel(Scroll(Stack(
             Heading(UiText.Get("Подготовьте MPC")),
-            T(device?.Model + "  ·  MPC OS " + device?.Firmware, 18),
-            T(UiText.Get("● Сеть и доступ SSH проверены")),
-            T(UiText.Get("1. На MPC: Menu → Preferences → Enhancements."), 16),
-            T(UiText.Get("2. Включи Enable Enhancements и External Plugin Support."), 16),
-            T(UiText.Get("Эти переключатели не читаются удалённо. Ниже — твоё подтверждение, а не автоматическая проверка."), 13, true),
+            Text(device?.Model + "  ·  MPC OS " + device?.Firmware, 18),
+            Text(UiText.Get("● Сеть и доступ SSH проверены")),
+            Text(UiText.Get("1. На MPC: Menu → Preferences → Enhancements."), 16),
+            Text(UiText.Get("2. Включи Enable Enhancements и External Plugin Support."), 16),
+            Text(UiText.Get("Эти переключатели не читаются удалённо. Ниже — твоё подтверждение, а не автоматическая проверка."), 13, true),
             ready,
-            T(UiText.Get("Сначала подключим экран и кнопки MPC. Затем выберем плагины и приложения."), 15),
-            T(screen is null ? UiText.Get("Экран на этом компьютере пока не найден.") : UiText.Get("Экран найден: ") + screen, 12, true),
+            Text(UiText.Get("Сначала подключим экран и кнопки MPC. Затем выберем плагины и приложения."), 15),
+            Text(screen is null ? UiText.Get("Экран на этом компьютере пока не найден.") : UiText.Get("Экран найден: ") + screen, 12, true),
             Button(UiText.Get("Инструкция Akai ↗"), () => Browse("https://cdn.inmusicbrands.com/Software/MPC/MOPN4PCOPEN/MPC%203.10.1%20-%20Release%20Notes.pdf")),
-            T(UiText.Get("Прошивку и штатные активации выполняет владелец на MPC. Программа не меняет настройки без твоего действия."), 12, true),
+            Text(UiText.Get("Прошивку и штатные активации выполняет владелец на MPC. Программа не меняет настройки без твоего действия."), 12, true),
             Button(UiText.Get("Накопители и восстановление прежних установок"), () => { page = 3; Render(); }),
             next)));
     }
@@ -1520,7 +1520,7 @@ public partial class MainWindow : Window
             Spacing = 10,
             Children = { cancelButton, apply }
         };
-        dialog.Content = Stack(Heading(title), T(UiText.Get("Язык интерфейса"), 14), selector, actions);
+        dialog.Content = Stack(Heading(title), Text(UiText.Get("Язык интерфейса"), 14), selector, actions);
         ((StackPanel)dialog.Content!).Margin = new Thickness(26);
 
         var chosen = await dialog.ShowDialog<string?>(this);

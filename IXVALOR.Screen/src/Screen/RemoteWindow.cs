@@ -94,21 +94,21 @@ public class RemoteWindow : Window
         layout.Children.Add(status);
         Grid.SetRow(status, 3);
         Content = layout;
-        Button("MAIN", 1); Button("BROWSE", 3); Button("SHIFT", 18);
-        Button("REC", 7); Button("OVER DUB", 8); Button("STOP", 6);
-        Button("PLAY", 5); Button("PLAY START", 9);
+        AddTransportButton("MAIN", 1); AddTransportButton("BROWSE", 3); AddTransportButton("SHIFT", 18);
+        AddTransportButton("REC", 7); AddTransportButton("OVER DUB", 8); AddTransportButton("STOP", 6);
+        AddTransportButton("PLAY", 5); AddTransportButton("PLAY START", 9);
 
         image.PointerPressed += async (_, e) =>
         {
             // A touch starts only while control is enabled and the pointer lands on the picture
             // itself, not the letterbox around it. Press sends 1, move sends 2, release sends 3.
-            if (!control.IsChecked.GetValueOrDefault() || !Point(e.GetPosition(image), out var x, out var y)) return;
+            if (!control.IsChecked.GetValueOrDefault() || !SourcePixel(e.GetPosition(image), out var x, out var y)) return;
             down = true; lastX = x; lastY = y; e.Pointer.Capture(image);
             await session.TouchAsync(1, x, y);
         };
         image.PointerMoved += async (_, e) =>
         {
-            if (!down || !Point(e.GetPosition(image), out var x, out var y)) return;
+            if (!down || !SourcePixel(e.GetPosition(image), out var x, out var y)) return;
             lastX = x; lastY = y;
             await session.TouchAsync(2, x, y);
         };
@@ -165,7 +165,7 @@ public class RemoteWindow : Window
     /// 800×480 frame in 1000×700 bounds gives scale 1.25 and oy 50, so point (500,350) maps to
     /// (400,240).
     /// </summary>
-    private bool Point(Point p, out int x, out int y)
+    private bool SourcePixel(Point p, out int x, out int y)
     {
         x = y = 0;
         if (bitmap is null) return false;
@@ -260,7 +260,7 @@ public class RemoteWindow : Window
         }
     }
 
-    private void Button(string title, byte action)
+    private void AddTransportButton(string title, byte action)
     {
         var button = new Button { Content = title };
         button.Click += async (_, _) =>
