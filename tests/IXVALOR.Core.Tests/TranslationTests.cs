@@ -13,7 +13,7 @@ public class TranslationTests
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "IXVALOR.slnx"))) root = root.Parent!;
         var call = new Regex(@"UiText\.(?:Get|Format)\(\s*(" + Literal + @"(?:\s*\+\s*" + Literal + ")*)");
-        return root.EnumerateDirectories("00*").SelectMany(part => part.EnumerateFiles("*.cs", SearchOption.AllDirectories))
+        return root.EnumerateDirectories("IXVALOR.*").SelectMany(part => part.EnumerateFiles("*.cs", SearchOption.AllDirectories))
             .SelectMany(file => call.Matches(File.ReadAllText(file.FullName)))
             .Select(match => string.Concat(Regex.Matches(match.Groups[1].Value, Literal)
                 .Select(part => JsonSerializer.Deserialize<string>("\"" + part.Groups[1].Value + "\"")))).Distinct();
